@@ -96,6 +96,7 @@ namespace ValvoRix
                             { 
                                 var selectedRows = form.SelectedRow; 
                             }
+                            form.Dispose();
                             
                             if (form.SerialNumber == null)
                             {
@@ -165,7 +166,10 @@ namespace ValvoRix
             {
                 string message = "{\"name\":\"SignTextFile\",\"status\":\"Failure\",\"params\":{ \"reason\":\"Internal Server Error\"}}";
                 var byteToSend = Encoding.UTF8.GetBytes(message);
-                await webSocket.SendAsync(new ArraySegment<byte>(byteToSend), WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+                if (webSocket.State == WebSocketState.Open)
+                {
+                    await webSocket.SendAsync(new ArraySegment<byte>(byteToSend), WebSocketMessageType.Text, true, System.Threading.CancellationToken.None);
+                }
                 Console.WriteLine("Exception Encountered : \nMessage : {0} \n{1}InnerException : {1} \n{2}StackTrace : {2}", ex.Message, ex.InnerException, ex.StackTrace);
                 Log.Error(ex, "ProcessRequest_3");
             }
@@ -176,8 +180,7 @@ namespace ValvoRix
             try
             {
                 string requestString = Encoding.UTF8.GetString(receivedData);
-                string requestStringData = requestString.Split('}')[0] + "}";
-                json = JsonConvert.DeserializeObject(requestStringData);
+                json = JsonConvert.DeserializeObject(requestString);
                 return 0;
             }
             catch (Exception ex)

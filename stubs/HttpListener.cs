@@ -32,12 +32,27 @@ namespace ValvoRix
             var stream = client.GetStream();
             var head = new StringBuilder();
             var buffer = new byte[1];
-            while (!head.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(buffer, 0, 1) == 1)
+            IPEndPoint remoteEndPoint;
+            try
             {
-                head.Append((char)buffer[0]);
+                while (!head.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(buffer, 0, 1) == 1)
+                {
+                    head.Append((char)buffer[0]);
+                }
+                remoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint;
+            }
+            catch (Exception ex) when (ex is IOException || ex is SocketException)
+            {
+                remoteEndPoint = null;
+            }
+            if (remoteEndPoint == null || !head.ToString().EndsWith("\r\n\r\n"))
+            {
+                // A connection that drops before its request has come is no request: HttpListener waits for the next.
+                client.Close();
+                return await GetContextAsync();
             }
             var lines = head.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
-            var request = new HttpListenerRequest { Method = lines.Length > 0 ? lines[0].Split(' ')[0] : "", RemoteEndPoint = (IPEndPoint)client.Client.RemoteEndPoint };
+            var request = new HttpListenerRequest { Method = lines.Length > 0 ? lines[0].Split(' ')[0] : "", RemoteEndPoint = remoteEndPoint };
             for (int i = 1; i < lines.Length; i++)
             {
                 int colon = lines[i].IndexOf(':');

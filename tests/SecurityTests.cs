@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -34,8 +35,13 @@ namespace ValvoRix
         private readonly List<X509Certificate2> added = new List<X509Certificate2>();
 
         [Fact]
-        public void PlainHttpRequestGets400AndStartIsLogged()
+        public async Task PlainHttpRequestGets400AndStartIsLogged()
         {
+            // Clients that drop their connection without closing it leave the server serving.
+            var dropped = new ClientWebSocket();
+            await dropped.ConnectAsync(new Uri("ws://localhost:8080/"), CancellationToken.None);
+            dropped.Abort();
+            new TcpClient("localhost", 8080) { LingerState = new LingerOption(true, 0) }.Close();
             Assert.Equal(HttpStatusCode.BadRequest, PlainGet().StatusCode);
             AssertLogged("Application started");
         }
@@ -44,7 +50,7 @@ namespace ValvoRix
         public async Task EachTextOnOneConnectionIsSignedWithTheChosenCertificate()
         {
             var certificate = AddCertificate("01/01/2040", true);
-            var texts = new[] { "first text", "second text" };
+            var texts = new[] { "first text", "second {text}" };
             var replies = await Exchange(Choose(certificate), true, texts.Select(Request).ToArray());
             Assert.Equal(texts.Length, replies.Count);
             for (int i = 0; i < texts.Length; i++)
