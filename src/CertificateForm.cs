@@ -6,7 +6,6 @@ namespace ValvoRix
 {
     public partial class CertificateForm : Form
     {
-        public DataGridViewRow SelectedRow { get; private set; }
         public string SerialNumber { get; private set; }
 
         public CertificateForm()
@@ -27,8 +26,7 @@ namespace ValvoRix
         {
             if (certificateGridView.SelectedRows.Count > 0)
             {
-                SelectedRow = certificateGridView.SelectedRows[0];
-                SerialNumber = (string)SelectedRow.Cells[serialNumberColumn.Index].Value;
+                SerialNumber = (string)certificateGridView.SelectedRows[0].Cells[serialNumberColumn.Index].Value;
             }
         }
     }

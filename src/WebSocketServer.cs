@@ -90,12 +90,7 @@ namespace ValvoRix
                         else
                         {
                             var form = new CertificateForm(); 
-                            var result = form.ShowDialog(); 
-
-                            if(result == DialogResult.Yes) 
-                            { 
-                                var selectedRows = form.SelectedRow; 
-                            }
+                            form.ShowDialog();
                             form.Dispose();
                             
                             if (form.SerialNumber == null)
